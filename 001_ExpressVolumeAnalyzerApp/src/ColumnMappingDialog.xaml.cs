@@ -19,7 +19,7 @@ public partial class ColumnMappingDialog : Window
         // The selection is set after binding so the items exist. An unmapped column leaves the
         // combo empty.
         TrackingCombo.SelectedItem = report.Columns[LogicalColumn.TrackingNumber] is int tracking ? report.Headers[tracking] : null;
-        PostalCombo.SelectedItem = report.Columns[LogicalColumn.PostalCode] is int postal ? report.Headers[postal] : null;
+        PostalCombo.SelectedItem = report.Columns[LogicalColumn.RecipientPostal] is int postal ? report.Headers[postal] : null;
     }
 
     private void Accept_Click(object sender, RoutedEventArgs e)
@@ -30,7 +30,7 @@ public partial class ColumnMappingDialog : Window
             return;
         }
         Mapping[LogicalColumn.TrackingNumber] = tracking;
-        Mapping[LogicalColumn.PostalCode] = postal;
+        Mapping[LogicalColumn.RecipientPostal] = postal;
         DialogResult = true;
     }
 }

@@ -64,7 +64,7 @@ public sealed partial class ReportAnalyzer
             FilteredRows = filtered.Select(i => i.Row).ToArray(),
             AvailableDates = dates, AvailableTimes = times,
             ByZip = sortedZips.Select(z => Group(z, filtered.Where(i => i.Zip == z))).ToArray(),
-            ByDate = GroupItems(filtered, i => i.DateDisplay),
+            ByDate = GroupItems(filtered, i => i.DateDisplay, SortDateLabel),
             ByTime = GroupItems(filtered, i => i.TimeDisplay, SortTimeLabel),
             ByService = GroupItems(filtered, i => string.IsNullOrWhiteSpace(i.Description) ? "Blank/Unknown" : i.Description.Trim()),
             EstimatedStopDetails = stops,
@@ -135,10 +135,10 @@ public sealed partial class ReportAnalyzer
         {
             if (options.SelectedDate is { } selected && dates.Any(d => d.Value == selected)) return options.SelectedDate;
         }
-        // A specific date not present in the data falls back to the same rule as LatestDate: the
-        // valid date with the most rows, ties broken by the earliest date. Despite the mode's
-        // name, this is not the newest date. If no row has a valid date, the result is null.
-        return options.DateMode is DateFilterMode.LatestDate or DateFilterMode.SpecificDate ? dates.Where(d => d.Value is not null).OrderByDescending(d => d.Count).ThenBy(d => d.Value).FirstOrDefault()?.Value : null;
+        // A specific date not present in the data falls back to the same rule as MostCommon: the
+        // valid date with the most rows, ties broken by the earliest date. If no row has a valid
+        // date, the result is null.
+        return options.DateMode is DateFilterMode.MostCommon or DateFilterMode.SpecificDate ? dates.Where(d => d.Value is not null).OrderByDescending(d => d.Count).ThenBy(d => d.Value).FirstOrDefault()?.Value : null;
     }
 
     private static bool DateMatches(RowInfo item, DateFilterMode mode, DateOnly? effective) => mode switch
@@ -175,6 +175,11 @@ public sealed partial class ReportAnalyzer
     /// </summary>
     private static object SortTimeLabel(string value) => TimeOnly.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t) ? t.Ticks : long.MaxValue;
 
+    /// <summary>
+    /// Labels that fail to parse, such as "Blank/Invalid Date", sort after every real date.
+    /// </summary>
+    private static object SortDateLabel(string value) => DateOnly.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.DayNumber : int.MaxValue;
+
     private static int CountStops(IEnumerable<RowInfo> rows)
     {
         var keys = new HashSet<string>(StringComparer.Ordinal);
@@ -205,8 +210,7 @@ public sealed partial class ReportAnalyzer
             // row decides the flag for the whole group.
             bool missing = string.IsNullOrWhiteSpace(first.Address);
             string address = missing ? "Address unavailable (unverified stop)" : DisplayAddress(first.Address);
-            // Dates are ordered by their display text, which is alphabetical, not chronological.
-            string dates = string.Join(", ", group.Select(row => row.DateDisplay).Distinct().OrderBy(value => value, StringComparer.OrdinalIgnoreCase));
+            string dates = string.Join(", ", group.Select(row => row.DateDisplay).Distinct().OrderBy(SortDateLabel));
             string times = string.Join(", ", group.Select(row => row.TimeDisplay).Distinct().OrderBy(SortTimeLabel));
             string services = string.Join(", ", group.Select(row => string.IsNullOrWhiteSpace(row.Description) ? "Blank/Unknown" : row.Description.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(value => value, StringComparer.OrdinalIgnoreCase));
             return new EstimatedStop(first.Zip, address, group.Count(), dates, times, services, missing);

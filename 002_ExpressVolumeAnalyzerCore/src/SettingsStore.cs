@@ -83,10 +83,10 @@ public sealed class SettingsStore(string? appDataDirectory = null)
         foreach (var group in groups ?? [])
         {
             string name = (group.Name ?? string.Empty).Trim();
-            // Names are compared case-insensitively and the first occurrence wins, checked before
-            // truncation, so two long names sharing their first 80 characters can both be kept.
-            if (name.Length == 0 || !names.Add(name)) continue;
             if (name.Length > 80) name = name[..80];
+            // Names are compared case-insensitively and the first occurrence wins, checked after
+            // truncation, so no two kept groups share a name.
+            if (name.Length == 0 || !names.Add(name)) continue;
             List<string> zips = (group.ZipCodes ?? []).Select(ReportAnalyzer.NormalizeZip).Where(zip => zip is not null).Cast<string>().Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToList();
             // Groups left with no valid postal codes are dropped.
             if (zips.Count > 0) normalized.Add(new ZipGroupDefinition { Name = name, ZipCodes = zips });

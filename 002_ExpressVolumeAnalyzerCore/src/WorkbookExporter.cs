@@ -4,6 +4,31 @@ namespace ExpressVolumeAnalyzer.Core;
 
 public sealed class WorkbookExporter
 {
+    public string Export(AnalysisResult result, DateTimeOffset generatedAt)
+    {
+        // Output goes beside the source report, named like the stop list, from the effective
+        // selected date or else the local date of generation.
+        string directory =
+            Path.GetDirectoryName(result.Report.SourcePath)
+            ?? Environment.CurrentDirectory;
+
+        DateOnly date =
+            result.EffectiveSelectedDate
+            ?? DateOnly.FromDateTime(generatedAt.LocalDateTime);
+
+        string output = UniquePath(
+            directory,
+            $"Express_Volume_Summary_{date:yyyy-MM-dd}",
+            ".xlsx");
+
+        using XLWorkbook workbook = new();
+        WriteSummary(workbook.Worksheets.Add("Summary"), result, generatedAt);
+        WritePackages(workbook.Worksheets.Add("Filtered Packages"), result);
+        workbook.SaveAs(output);
+
+        return output;
+    }
+
     public string ExportStops(
         AnalysisResult result,
         IReadOnlyList<EstimatedStop> stops,
