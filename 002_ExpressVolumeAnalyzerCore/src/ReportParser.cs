@@ -66,13 +66,17 @@ public sealed class ReportParser
                 throw new ReportFormatException("The report header is empty or not tab-delimited.");
 
             List<ReportRow> rows = [];
+            int emptyLinesSkipped = 0;
             while (csv.Read())
             {
                 // Lines whose fields are all blank or whitespace are skipped rather than kept as
                 // empty rows.
                 string[] record = csv.Parser.Record ?? [];
                 if (record.All(string.IsNullOrWhiteSpace))
+                {
+                    emptyLinesSkipped++;
                     continue;
+                }
 
                 // Every row is padded or cut to the header width, so short rows hold null in
                 // missing cells and extra fields are dropped.
@@ -96,7 +100,7 @@ public sealed class ReportParser
                 Delimiter: "Tab",
                 HeaderCount: headers.Length,
                 HonestDataRows: rows.Count,
-                EmptyLinesSkipped: 0,
+                EmptyLinesSkipped: emptyLinesSkipped,
                 MissingRequired: missingRequired,
                 MissingOptional: missingOptional);
             return new ImportedReport(path, headers, rows, columns, diagnostics);
