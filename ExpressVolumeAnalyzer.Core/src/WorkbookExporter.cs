@@ -139,7 +139,7 @@ public sealed class WorkbookExporter
         sheet.Column(6).Width = 30;
         sheet.Column(7).Width = 28;
 
-        sheet.Range(7, 2, stops.Count + 6, 7)
+        sheet.Range(7, 2, stops.Count + 6, headers.Length)
             .Style.Alignment.WrapText = true;
 
         workbook.SaveAs(output);
